@@ -1,0 +1,50 @@
+using UnityEngine;
+
+using ClientCommands;
+
+namespace MiniTest
+{
+    public class DiggableBlock : MonoBehaviour
+    {
+        public Client Client;
+        bool isOver;
+        Collider collider;
+
+        void Awake()
+        {
+            collider = GetComponent<Collider>();
+        }
+
+        void OnMouseEnter()
+        {
+            isOver = true;
+        }
+
+        void OnMouseOver()
+        {
+            isOver = true;
+        }
+
+        void OnMouseExit()
+        {
+            isOver = false;
+        }
+
+        void Update()
+        {
+            if (!isOver || this.Client.CanDig((int)transform.position.x, (int)transform.position.z))
+                return;
+
+            RaycastHit hit;
+            if (!Input.GetMouseButton(0) || !collider.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out hit, float.MaxValue))
+                return;
+
+            this.Client.Move((int)transform.position.x, (int)transform.position.z, false);
+        }
+
+        public void OnMouseDown()
+        {
+            this.Client.Dig((int)transform.position.x, (int)transform.position.z);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ServerCommands
+{
+    /// <summary>
+    /// Kinds of entity; currently only the player.
+    /// </summary>
+    public enum EntityType
+	{
+		Player
+	}
+}

@@ -1,0 +1,23 @@
+using UnityEngine;
+using LitJson;
+using ServerCommands;
+using JsonRPC;
+
+namespace ServerCommands
+{
+    /// <summary>
+    /// Handles notifications, which carry no id and get no reply.
+    /// </summary>
+    public interface IRequestHandler: IRequestHandlerBase
+    {
+        void Handle(JsonData parameters);
+    }
+
+	/// <summary>
+	/// Handles requests carrying an id; the reply goes through the given Response.
+	/// </summary>
+	public interface IRequestWithResponseHandler : IRequestHandlerBase
+	{
+		void Handle(JsonData parameters, Response response);
+	}
+}
