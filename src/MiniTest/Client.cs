@@ -81,7 +81,7 @@ namespace MiniTest
         {
             switch (eventData.Type)
             {
-                case ServerCommands.Event.Types.Dig:
+                case ServerCommands.EventType.Dig:
                     OnDigEvent(eventData as DigEvent);
                     break;
             }

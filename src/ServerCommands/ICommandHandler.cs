@@ -6,6 +6,13 @@ using JsonRPC;
 namespace ServerCommands
 {
     /// <summary>
+    /// Common base of the handlers that CommandHandler holds by method name.
+    /// </summary>
+    public interface IRequestHandlerBase
+    {
+    }
+
+    /// <summary>
     /// Handles notifications, which carry no id and get no reply.
     /// </summary>
     public interface IRequestHandler: IRequestHandlerBase

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Builds objects as a scene holds them and reads what the stand-in engine prints.
+/// </summary>
+static class Scene
+{
+    /// <summary>
+    /// The component is added to an inactive "MasterScene" object, its fields set, then the
+    /// object activated, so that Awake sees the fields.
+    /// </summary>
+    public static T Add<T>(Action<T> setFields = null) where T : MonoBehaviour, new()
+    {
+        GameObject gameObject = new GameObject("MasterScene");
+        gameObject.SetActive(false);
+        T component = gameObject.AddComponent<T>();
+        setFields?.Invoke(component);
+        gameObject.SetActive(true);
+        return component;
+    }
+
+    public static string Output(Action action)
+    {
+        TextWriter console = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+}
