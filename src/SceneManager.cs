@@ -225,8 +225,7 @@ public class SceneManager : MonoBehaviour
 
     public void AddSceneObject(GameObject obj, string scene)
     {
-        // Parents the object to the scene root's own parent, not to the root itself.
-        obj.transform.parent = GetSceneObject(scene).transform.parent;
+        obj.transform.parent = GetSceneObject(scene).transform;
     }
 
     public T GetComponentInScene<T>(string scene) where T : Component

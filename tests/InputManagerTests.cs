@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+public class InputManagerTests : IDisposable
+{
+    InputManager input = Scene.Add<InputManager>();
+    List<string> calls = new List<string>();
+
+    public void Dispose()
+    {
+        FrameLoop.Clear();
+    }
+
+    [Fact]
+    public void KeyListenersAreCalledForTheirKeyOnly()
+    {
+        input.AddKeyListener(KeyCode.LeftArrow, () => calls.Add("held"));
+        input.AddKeyDownListener(KeyCode.LeftArrow, () => calls.Add("down"));
+        input.AddKeyUpListener(KeyCode.LeftArrow, () => calls.Add("up"));
+        input.AddKeyListener(KeyCode.RightArrow, () => calls.Add("right"));
+        input.AddListener(key => calls.Add("any held " + key));
+        input.AddDownListener(key => calls.Add("any down " + key));
+        input.AddUpListener(key => calls.Add("any up " + key));
+        FrameLoop.Frame();
+
+        FrameLoop.Frame("key LeftArrow");
+        Assert.Equal(new[] { "held", "down", "any held LeftArrow", "any down LeftArrow" }, calls);
+        calls.Clear();
+        FrameLoop.Frame();
+        Assert.Equal(new[] { "up", "any up LeftArrow" }, calls);
+    }
+
+    [Fact]
+    public void AddsAndRemovesTakeEffectFromTheNextFrame()
+    {
+        Action keyListener = () => calls.Add("key");
+        Action<KeyCode> anyListener = key => calls.Add("any");
+        input.AddKeyListener(KeyCode.UpArrow, keyListener);
+        input.AddListener(anyListener);
+        FrameLoop.Frame("key UpArrow");
+        Assert.Empty(calls);
+        FrameLoop.Frame("key UpArrow");
+        Assert.Equal(new[] { "key", "any" }, calls);
+
+        input.RemoveKeyListener(KeyCode.UpArrow, keyListener);
+        input.RemoveListener(anyListener);
+        FrameLoop.Frame("key UpArrow");
+        FrameLoop.Frame("key UpArrow");
+        Assert.Equal(new[] { "key", "any", "key", "any" }, calls);
+    }
+
+    [Fact]
+    public void AxisListenersFireOnTheirRuleAsTheCodeStatesIt()
+    {
+        Action<float> over = value => calls.Add("over " + value);
+        input.AddAxisListener("Horizontal", 0.5f, AxisValueType.OverValue, over);
+        input.AddAxisListener("Horizontal", 0.5f, AxisValueType.BelowValue, value => calls.Add("below " + value));
+
+        FrameLoop.Frame("axis Horizontal 0.25");
+        FrameLoop.Frame("axis Horizontal 0.75");
+        input.RemoveAxisListener("Horizontal", over);
+        FrameLoop.Frame("axis Horizontal 0.25");
+
+        Assert.Equal(new[] { "over 0.25", "below 0.75" }, calls);
+    }
+
+    [Fact]
+    public void MouseListenersGetThePointerEachFrame()
+    {
+        input.AddMouseListener(position => calls.Add(position.x + "," + position.y));
+        FrameLoop.Frame("mouse 10 20");
+        FrameLoop.Frame();
+        Assert.Equal(new[] { "10,20", "10,20" }, calls);
+    }
+}
