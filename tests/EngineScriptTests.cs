@@ -7,13 +7,8 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-public class EngineScriptTests : IDisposable
+public class EngineScriptTests : FrameTest
 {
-    public void Dispose()
-    {
-        FrameLoop.Clear();
-    }
-
     [Fact]
     public void DispatchedWorkRunsOnTheFrameLoopThreadAndAFailureIsLogged()
     {

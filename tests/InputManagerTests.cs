@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-public class InputManagerTests : IDisposable
+public class InputManagerTests : FrameTest
 {
     InputManager input = Scene.Add<InputManager>();
     List<string> calls = new List<string>();
-
-    public void Dispose()
-    {
-        FrameLoop.Clear();
-    }
 
     [Fact]
     public void KeyListenersAreCalledForTheirKeyOnly()

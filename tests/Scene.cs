@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -38,5 +39,25 @@ static class Scene
             Console.SetOut(console);
         }
         return output.ToString();
+    }
+}
+
+/// <summary>
+/// Each test runs as Unity's main thread does (not a background thread, which the Dispatcher
+/// queues for), and closes its scene after. Servers and clients share this process's thread pool,
+/// which websocket-sharp's blocking calls would starve.
+/// </summary>
+public abstract class FrameTest : IDisposable
+{
+    protected FrameTest()
+    {
+        ThreadPool.SetMinThreads(16, 16);
+        Thread.CurrentThread.IsBackground = false;
+    }
+
+    public virtual void Dispose()
+    {
+        FrameLoop.Clear();
+        Thread.CurrentThread.IsBackground = true;
     }
 }

@@ -5,13 +5,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class SceneManagerTests : IDisposable
+public class SceneManagerTests : FrameTest
 {
-    public void Dispose()
-    {
-        FrameLoop.Clear();
-    }
-
     static void Frames(int count)
     {
         for (int i = 0; i < count; i++)
