@@ -34,7 +34,7 @@ public class ProtocolTests : FrameTest
         base.Dispose();
     }
 
-    public static int FreePort()
+    internal static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -64,7 +64,7 @@ public class ProtocolTests : FrameTest
         return socket;
     }
 
-    static Tuple<TResult, GenericError> Call<TResult>(WebSocket socket, Request<TResult, GenericError> request) where TResult : IJsonDataLoader, new()
+    internal static Tuple<TResult, GenericError> Call<TResult>(WebSocket socket, Request<TResult, GenericError> request) where TResult : IJsonDataLoader, new()
     {
         Tuple<TResult, GenericError> reply = null;
         request.OnResult = result => reply = Tuple.Create(result, (GenericError)null);

@@ -36,6 +36,9 @@ namespace MiniTest
         int lastXPosition;
         int lastYPosition;
 
+        public string LocalServerUrl = "ws://127.0.0.1";
+        public string TestServerUrl = "ws://203.0.113.10";
+
         public float MoveSpeed = 5;
         public float CameraHeight = 7;
 
@@ -337,13 +340,13 @@ namespace MiniTest
 
                 if (GUILayout.Button("Login to Localhost"))
                 {
-                    CreateSocket("ws://127.0.0.1");
+                    CreateSocket(LocalServerUrl);
                     Login();
                 }
 
                 if (GUILayout.Button("Login to Testserver"))
                 {
-                    CreateSocket("ws://203.0.113.10");
+                    CreateSocket(TestServerUrl);
                     Login();
                 }
 
@@ -351,13 +354,13 @@ namespace MiniTest
                 {
                     if (GUILayout.Button("Register to Localserver"))
                     {
-                        CreateSocket("ws://127.0.0.1");
+                        CreateSocket(LocalServerUrl);
                         Register();
                     }
 
                     if (GUILayout.Button("Register to Testserver"))
                     {
-                        CreateSocket("ws://203.0.113.10");
+                        CreateSocket(TestServerUrl);
                         Register();
 
                     }
