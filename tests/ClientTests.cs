@@ -12,7 +12,8 @@ using Xunit;
 /// </summary>
 public class ClientTests : FrameTest
 {
-    readonly string url = "ws://127.0.0.1:" + ProtocolTests.FreePort();
+    readonly int port = ProtocolTests.FreePort();
+    readonly string url;
     readonly GameServer.Server server;
     readonly Client client;
     readonly WebSocket other;
@@ -20,7 +21,8 @@ public class ClientTests : FrameTest
 
     public ClientTests()
     {
-        server = GameServer.Program.Start(int.Parse(url.Split(':')[2]));
+        url = "ws://127.0.0.1:" + port;
+        server = GameServer.Program.Start(port);
         client = Example.BuildScene(url);
         other = new WebSocket(url);
         other.Connect();
@@ -48,8 +50,7 @@ public class ClientTests : FrameTest
 
     void Frames(Func<bool> done)
     {
-        for (int i = 0; i < 250 && !done(); i++)
-            output += Scene.Output(() => FrameLoop.Frame());
+        output += Scene.Output(() => Scene.Frames(done, 250));
         Assert.True(done(), output);
     }
 

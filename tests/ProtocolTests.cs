@@ -209,20 +209,16 @@ public class ProtocolTests : FrameTest
         string log = Scene.Output(() =>
         {
             networking.Connect();
-            for (int i = 0; i < 100 && PingServer.Reply == null; i++)
-                FrameLoop.Frame();
+            Scene.Frames(() => !(PingServer.Reply == null), 100);
             networking.Disconnect();
-            for (int i = 0; i < 100 && disconnects < 1; i++)
-                FrameLoop.Frame();
+            Scene.Frames(() => !(disconnects < 1), 100);
 
             networking.Connect();
             pingServer.Stop();
-            for (int i = 0; i < 100 && disconnects < 2; i++)
-                FrameLoop.Frame();
+            Scene.Frames(() => !(disconnects < 2), 100);
 
             networking.Connect();
-            for (int i = 0; i < 100 && disconnects < 3; i++)
-                FrameLoop.Frame();
+            Scene.Frames(() => !(disconnects < 3), 100);
         });
 
         Assert.Equal("{\"id\":7,\"result\":{\"n\":1}}", PingServer.Reply);

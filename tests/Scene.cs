@@ -25,6 +25,15 @@ static class Scene
         return component;
     }
 
+    /// <summary>
+    /// Runs frames until done, at most that many.
+    /// </summary>
+    public static void Frames(Func<bool> done, int most)
+    {
+        for (int i = 0; i < most && !done(); i++)
+            FrameLoop.Frame();
+    }
+
     public static string Output(Action action)
     {
         TextWriter console = Console.Out;
