@@ -7,9 +7,10 @@ public class Dispatcher
 {
     static object syncRoot = new object();
     static List<Action> items = new List<Action>();
+    static Thread mainThread;
     public static void Dispatch(Action task)
     {
-        if (!Thread.CurrentThread.IsBackground)
+        if (Thread.CurrentThread == mainThread)
             task();
         else
         {
@@ -22,6 +23,7 @@ public class Dispatcher
 
     public static void Do()
     {
+        mainThread = Thread.CurrentThread;
         lock (syncRoot)
         {
             foreach (var item in items.ToArray())

@@ -19,7 +19,6 @@ public class EngineScriptTests : FrameTest
             Dispatcher.Dispatch(() => { throw new InvalidOperationException("failing item"); });
             Dispatcher.Dispatch(() => ranOn = Environment.CurrentManagedThreadId);
         });
-        socketThread.IsBackground = true;
         socketThread.Start();
         socketThread.Join();
         Assert.Equal(-1, ranOn);

@@ -52,21 +52,18 @@ static class Scene
 }
 
 /// <summary>
-/// Each test runs as Unity's main thread does (not a background thread, which the Dispatcher
-/// queues for), and closes its scene after. Servers and clients share this process's thread pool,
-/// which websocket-sharp's blocking calls would starve.
+/// Each test closes its scene after. Servers and clients share this process's thread pool, which
+/// websocket-sharp's blocking calls would starve.
 /// </summary>
 public abstract class FrameTest : IDisposable
 {
     protected FrameTest()
     {
         ThreadPool.SetMinThreads(16, 16);
-        Thread.CurrentThread.IsBackground = false;
     }
 
     public virtual void Dispose()
     {
         FrameLoop.Clear();
-        Thread.CurrentThread.IsBackground = true;
     }
 }
