@@ -42,7 +42,7 @@ public class EventManager : MonoBehaviour
             return;
         }
 
-        foreach (Action<object, object> listener in _events[eventName])
+        foreach (Action<object, object> listener in _events[eventName].ToArray())
         {
             listener(sender, param);
         }

@@ -162,8 +162,8 @@ public class InputManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Unlike key listeners, this is not queued. Calling it from inside an axis callback changes
-    /// the list being iterated and throws.
+    /// Unlike key listeners, this is not queued; Update loops over copies of the axis lists, so an
+    /// axis callback may call it.
     /// </summary>
     public void AddAxisListener(string axisName, float value, AxisValueType type, Action<float> action)
     {
@@ -197,8 +197,8 @@ public class InputManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Mouse listeners are not queued either, so adding or removing from inside a mouse callback
-    /// throws during iteration.
+    /// Mouse listeners are not queued either; Update loops over a copy of their list, so a mouse
+    /// callback may add or remove one.
     /// </summary>
     public void AddMouseListener(Action<Vector2> listener)
     {
@@ -305,7 +305,7 @@ public class InputManager : MonoBehaviour
     /// </summary>
     protected void Update()
     {
-        foreach(Key keyListener in _keyListeners)
+        foreach(Key keyListener in _keyListeners.ToArray())
         {
             if (!Input.GetKey(keyListener.KeyCode))
             {
@@ -317,7 +317,7 @@ public class InputManager : MonoBehaviour
             }
         }
 
-        foreach (Key downListener in _keyDownListeners)
+        foreach (Key downListener in _keyDownListeners.ToArray())
         {
             if (!Input.GetKeyDown(downListener.KeyCode))
             {
@@ -329,7 +329,7 @@ public class InputManager : MonoBehaviour
             }
         }
 
-        foreach (Key upListener in _keyUpListeners)
+        foreach (Key upListener in _keyUpListeners.ToArray())
         {
             if (!Input.GetKeyUp(upListener.KeyCode))
             {
@@ -391,25 +391,22 @@ public class InputManager : MonoBehaviour
         // Applied only after all three any-key loops have finished.
         ManageListeners();
 
-        foreach (Axis axisListener in _axisListeners)
+        foreach (Axis axisListener in _axisListeners.ToArray())
         {
             float value = Input.GetAxis(axisListener.Name);
-            foreach(AxisListener listener in axisListener.Listeners)
+            foreach(AxisListener listener in axisListener.Listeners.ToArray())
             {
                 switch (listener.AxisValueType)
                 {
-                    // OverValue fires when the threshold is greater than the current value, and
-                    // BelowValue when it is smaller. With threshold 0.5, OverValue fires for an
-                    // axis value of 0.2.
                     case AxisValueType.OverValue:
-                        if (listener.Value > value)
+                        if (value > listener.Value)
                         {
                             listener.Action(value);
                         }
                         break;
 
                     case AxisValueType.BelowValue:
-                        if (listener.Value < value)
+                        if (value < listener.Value)
                         {
                             listener.Action(value);
                         }
@@ -421,7 +418,7 @@ public class InputManager : MonoBehaviour
 
         // Called every frame with the screen-space mouse position, whether or not the mouse has
         // moved.
-        foreach (Action<Vector2> listener in _mouseListeners)
+        foreach (Action<Vector2> listener in _mouseListeners.ToArray())
         {
             listener(Input.mousePosition);
         }

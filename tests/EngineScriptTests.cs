@@ -35,14 +35,17 @@ public class EngineScriptTests : FrameTest
         EventManager events = Scene.Add<EventManager>();
         List<object> calls = new List<object>();
         Action<object, object> listener = (sender, param) => calls.Add(Tuple.Create(sender, param));
+        Action<object, object> once = null;
+        once = (sender, param) => { calls.Add("once"); events.UnregisterEventListener("opened", once); };
 
         events.CallEvent("opened", this, 1);
+        events.RegisterEventListener("opened", once);
         events.RegisterEventListener("opened", listener);
         events.CallEvent("opened", this, 2);
         events.UnregisterEventListener("opened", listener);
         events.CallEvent("opened", this, 3);
 
-        Assert.Equal(new object[] { Tuple.Create((object)this, (object)2) }, calls);
+        Assert.Equal(new object[] { "once", Tuple.Create((object)this, (object)2) }, calls);
     }
 
     [Theory]

@@ -11,7 +11,7 @@ public class InputManagerTests : FrameTest
     [Fact]
     public void KeyListenersAreCalledForTheirKeyOnly()
     {
-        input.AddKeyListener(KeyCode.LeftArrow, () => calls.Add("held"));
+        input.AddKeyListener(KeyCode.LeftArrow, () => { calls.Add("held"); input.AddKeyListener(KeyCode.DownArrow, () => calls.Add("DownArrow")); });
         input.AddKeyDownListener(KeyCode.LeftArrow, () => calls.Add("down"));
         input.AddKeyUpListener(KeyCode.LeftArrow, () => calls.Add("up"));
         input.AddKeyListener(KeyCode.RightArrow, () => calls.Add("right"));
@@ -47,26 +47,36 @@ public class InputManagerTests : FrameTest
     }
 
     [Fact]
-    public void AxisListenersFireOnTheirRuleAsTheCodeStatesIt()
+    public void AxisListenersFireOverAndBelowTheirThresholdAndMayMoveThemselvesWhileCalled()
     {
-        Action<float> over = value => calls.Add("over " + value);
-        input.AddAxisListener("Horizontal", 0.5f, AxisValueType.OverValue, over);
+        Action<float> once = null;
+        once = value =>
+        {
+            calls.Add("once " + value);
+            input.RemoveAxisListener("Horizontal", once);
+            input.AddAxisListener("Vertical", 0.5f, AxisValueType.OverValue, once);
+        };
+        input.AddAxisListener("Horizontal", 0.5f, AxisValueType.OverValue, once);
+        input.AddAxisListener("Horizontal", 0.5f, AxisValueType.OverValue, value => calls.Add("over " + value));
         input.AddAxisListener("Horizontal", 0.5f, AxisValueType.BelowValue, value => calls.Add("below " + value));
+        input.AddMouseListener(position => calls.Add("mouse"));
 
         FrameLoop.Frame("axis Horizontal 0.25");
         FrameLoop.Frame("axis Horizontal 0.75");
-        input.RemoveAxisListener("Horizontal", over);
-        FrameLoop.Frame("axis Horizontal 0.25");
+        FrameLoop.Frame("axis Horizontal 0.75");
 
-        Assert.Equal(new[] { "over 0.25", "below 0.75" }, calls);
+        Assert.Equal(new[] { "below 0.25", "mouse", "once 0.75", "over 0.75", "mouse", "over 0.75", "mouse" }, calls);
     }
 
     [Fact]
-    public void MouseListenersGetThePointerEachFrame()
+    public void MouseListenersGetThePointerEachFrameAndMayRemoveThemselves()
     {
+        Action<Vector2> once = null;
+        once = position => { calls.Add("once"); input.RemoveMouseListener(once); };
+        input.AddMouseListener(once);
         input.AddMouseListener(position => calls.Add(position.x + "," + position.y));
         FrameLoop.Frame("mouse 10 20");
         FrameLoop.Frame();
-        Assert.Equal(new[] { "10,20", "10,20" }, calls);
+        Assert.Equal(new[] { "once", "10,20", "10,20" }, calls);
     }
 }
