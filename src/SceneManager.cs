@@ -29,8 +29,7 @@ public class SceneManager : MonoBehaviour
         // The root of the persistent scene, which is expected to be named "MasterScene".
         Scenes.Add(GameObject.Find("MasterScene"));
 
-        // An empty string in the inspector passes this check, so the load still starts.
-        if (FirstScene != null)
+        if (!string.IsNullOrEmpty(FirstScene))
         {
             LoadScene(FirstScene);
         }
@@ -120,7 +119,7 @@ public class SceneManager : MonoBehaviour
 
         // The loading screen is stepped through inline by MoveNext, so it is fully loaded and
         // registered before the target scene starts.
-        if (LoadingScreen != null && useLoadingScreen)
+        if (!string.IsNullOrEmpty(LoadingScreen) && useLoadingScreen)
         {
             IEnumerator loadingScreen = EnumeratorLoadScene(LoadingScreen, false);
             while (loadingScreen.MoveNext())
@@ -138,13 +137,13 @@ public class SceneManager : MonoBehaviour
         yield return null;
 
         // Find returns null if no active object has the scene's name, and that null is still added
-        // to Scenes.
+        // to Scenes, where lookups pass it over.
         GameObject sceneObject = GameObject.Find(scene);
         Scenes.Add(sceneObject);
 
         yield return null;
 
-        if (LoadingScreen != null && useLoadingScreen)
+        if (!string.IsNullOrEmpty(LoadingScreen) && useLoadingScreen)
         {
             // Destroys the loading screen's root object rather than unloading the Unity scene.
             UnloadScene(LoadingScreen);
@@ -219,8 +218,7 @@ public class SceneManager : MonoBehaviour
 
     public GameObject GetSceneObject(string scene)
     {
-        // Throws on a null entry in Scenes, for example after a Find that failed during loading.
-        return Scenes.FirstOrDefault(s => s.name.Equals(scene));
+        return Scenes.FirstOrDefault(s => s != null && s.name.Equals(scene));
     }
 
     public void AddSceneObject(GameObject obj, string scene)

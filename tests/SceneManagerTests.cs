@@ -27,6 +27,16 @@ public class SceneManagerTests : FrameTest
     }
 
     [Fact]
+    public void BlankSceneFieldsLoadNothingAndARootThatIsNotFoundIsPassedOverInLookups()
+    {
+        SceneManager scenes = Scene.Add<SceneManager>(s => { s.gameObject.name = "Managers"; s.FirstScene = ""; s.LoadingScreen = ""; });
+        scenes.LoadSceneWithLoadingSceen("Level");
+        Frames(6);
+        Assert.Equal(new[] { null, "Level" }, scenes.Scenes.Select(s => s?.name));
+        Assert.Same(GameObject.Find("Level"), scenes.GetSceneObject("Level"));
+    }
+
+    [Fact]
     public void TheLoadingScreenIsShownWhileLoadingAndRemovedAfter()
     {
         SceneManager scenes = Scene.Add<SceneManager>(s => s.LoadingScreen = "Loading");
