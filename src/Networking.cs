@@ -25,11 +25,13 @@ public class Networking : MonoBehaviour
     }
 
     /// <summary>
-    /// Any earlier socket is closed first, so only one connection is live. Connect blocks until the
-    /// handshake ends.
+    /// Any earlier socket is closed first, without raising OnDisconnected, so only one connection is
+    /// live. Connect blocks until the handshake ends.
     /// </summary>
     public void Connect() {
         if(socket != null) {
+            socket.OnClose -= socket_OnClose;
+            socket.OnError -= socket_OnError;
             socket.Close();
             socket = null;
         }
@@ -77,9 +79,11 @@ public class Networking : MonoBehaviour
     void socket_OnError (object sender, WebSocketSharp.ErrorEventArgs e)
     {
         Dispatcher.Dispatch(() => {
-            // socket may already be null here if Disconnect ran first.
-            socket.Close();
-            socket = null;
+            // Disconnect or Connect may have dropped or replaced this socket first.
+            if(socket == sender) {
+                socket.Close();
+                socket = null;
+            }
         });
     }
 

@@ -210,6 +210,9 @@ public class ProtocolTests : FrameTest
         {
             networking.Connect();
             Scene.Frames(() => !(PingServer.Reply == null), 100);
+            networking.Connect();
+            FrameLoop.Frame();
+            Assert.Equal(0, disconnects);
             networking.Disconnect();
             Scene.Frames(() => !(disconnects < 1), 100);
 
