@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using WebSocketSharp;
 using ClientCommands;
 using MiniTest;
@@ -14,7 +15,7 @@ public class ClientTests : FrameTest
 {
     readonly int port = ProtocolTests.FreePort();
     readonly string url;
-    readonly GameServer.Server server;
+    GameServer.Server server;
     readonly Client client;
     readonly WebSocket other;
     string output = "";
@@ -32,8 +33,10 @@ public class ClientTests : FrameTest
     public override void Dispose()
     {
         other.Close();
-        base.Dispose();
         server.Stop();
+        // What the server sent before it stopped reaches this test's scene, not the next one's.
+        Scene.Output(() => Scene.Frames(() => false, 5));
+        base.Dispose();
     }
 
     /// <summary>
@@ -103,6 +106,7 @@ public class ClientTests : FrameTest
     [Fact]
     public void ArrowKeysAndPressesStepThePlayerAndARefusedStepGoesBack()
     {
+        Play("key RightArrow");
         LogIn();
         Play("key RightArrow");
         Frames(() => Position("PlayerPosition") == new Vector3(6, 0, 5));
@@ -151,11 +155,30 @@ public class ClientTests : FrameTest
     }
 
     [Fact]
-    public void WhenTheServerGoesAwayTheLoginScreenIsBackAndTheBlocksAreGone()
+    public void WhenTheServerGoesAwayTheLoginScreenIsBackAndTheBlocksAreGoneUntilTheNextLogin()
     {
         LogIn();
-        server.Stop();
+        ProtocolTests.Call(other, new Register("bob", "pw", "Bob"));
+        ProtocolTests.Call(other, new Login("bob", "pw"));
+        Frames(() => GameObject.Find("Player(Clone)"));
+        // The server hangs before it answers the step, then goes away.
+        lock (typeof(GameServer.Server).GetField("world", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server))
+        {
+            Play("key RightArrow");
+            server.Stop();
+        }
         Play("", "<Login to Localhost>");
         Assert.Null(GameObject.Find("5:5"));
+
+        server = GameServer.Program.Start(port);
+        WebSocket back = new WebSocket(url);
+        back.Connect();
+        ProtocolTests.Call(back, new Register("ann", "secret", "Ann"));
+        ProtocolTests.Call(back, new Register("bob", "pw", "Bob"));
+        ProtocolTests.Call(back, new Login("bob", "pw"));
+        LogIn();
+        Play("key RightArrow");
+        Frames(() => Position("PlayerPosition") == new Vector3(6, 0, 5));
+        Assert.DoesNotContain("at MiniTest.Client", output);
     }
 }

@@ -65,6 +65,8 @@ namespace MiniTest
 
         void CreateSocket(string address)
         {
+            if (socket != null)
+                socket.Close();
             socket = new WebSocketSharp.WebSocket(string.Format(address));
             socket.OnClose += socket_OnClose;
             socket.OnError += socket_OnError;
@@ -178,10 +180,15 @@ namespace MiniTest
                 mustRegisterUser = false;
                 isLoggedIn = false;
                 isLoggingIn = false;
+                isMoving = false;
                 foreach (var pair in positionToBlock)
                     Destroy(pair.Value);
 
                 positionToBlock.Clear();
+                foreach (var pair in entities)
+                    Destroy(pair.Value);
+
+                entities.Clear();
             });
         }
 
@@ -268,7 +275,7 @@ namespace MiniTest
         public void Move(int x, int y, bool delta)
         {
             var moveTo = PlayerPosition.GetComponent<MoveToPosition>();
-            if (moveTo.IsMoving || isMoving)
+            if (moveTo.IsMoving || isMoving || !isLoggedIn)
                 return;
             
             if (!delta)
